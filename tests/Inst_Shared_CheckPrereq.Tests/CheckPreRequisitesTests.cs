@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
-using Pelrenor.Setup;
 using Xunit;
 
 namespace Pelrenor.Setup.Tests
@@ -27,9 +26,13 @@ namespace Pelrenor.Setup.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DotNetKey))
             {
                 if (install.HasValue)
+                {
                     key.SetValue("Install", install.Value);
+                }
                 else
+                {
                     key.DeleteValue("Install", false);
+                }
             }
 
             string missing = "left from an earlier call";
