@@ -501,11 +501,11 @@ namespace Pelrenor.Setup
 
             string keyName = @"Software\Oracle\ODP.NET";
 
-            RegistryKey aspRootKey = Registry.LocalMachine.OpenSubKey(keyName);
+            RegistryKey odpNetRootKey = Registry.LocalMachine.OpenSubKey(keyName);
 
-            if (aspRootKey != null)
+            if (odpNetRootKey != null)
             {
-                subKeyNames = aspRootKey.GetSubKeyNames();
+                subKeyNames = odpNetRootKey.GetSubKeyNames();
 
                 Version minVersion = new Version(ODPNET_VER);
                 Version subKeyVersion;
